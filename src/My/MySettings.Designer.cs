@@ -1,0 +1,25 @@
+#pragma warning disable 1591
+
+namespace VALBEZA.Data.Common.My {
+    
+    
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenera" +
+        "tor", "9.0.0.0")]
+    internal sealed class MySettings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static MySettings defaultInstance = ((MySettings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new MySettings())));
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public MySettings() {
+        }
+        
+        public static MySettings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+    }
+}
+
+#pragma warning restore 1591
