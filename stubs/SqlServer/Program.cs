@@ -80,7 +80,7 @@ class Session(TcpClient client, string user, string password, string file)
         {
             case 0x12: PreLogin(); return true;
             case 0x10: return Login(m);
-            case 0x01: Execute(Encoding.Unicode.GetString(m, HeadersLength(m), m.Length - HeadersLength(m)), []); return true;
+            case 0x01: Execute(Encoding.Unicode.GetString(m[HeadersLength(m)..]), []); return true;
             case 0x03: Rpc(m); return true;
             case 0x0E: TransactionRequest(m); return true;
             case 0x06: Done(0x20); return true;
