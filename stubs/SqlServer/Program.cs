@@ -36,7 +36,8 @@ class Session(TcpClient client, string user, string password, string file)
             {
                 // A pooled connection being reused: SQL Server rolls back what it left open.
                 if ((status & 0x08) != 0) EndTransaction();
-                try { if (!Handle(type, m)) { Send(); break; } }
+                var open = true;
+                try { open = Handle(type, m); }
                 catch (Exception e) when (e is not IOException)
                 {
                     buffer.SetLength(0);
@@ -44,6 +45,7 @@ class Session(TcpClient client, string user, string password, string file)
                     Done(0x02);
                 }
                 Send();
+                if (!open) break;
             }
         }
         catch (IOException) { }
