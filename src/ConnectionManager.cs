@@ -16,16 +16,14 @@ namespace VALBEZA.Data.Common
                 DataBaseConnection returnvalue = new DataBaseConnection();
                 try
                 {
-                    // Any exception in this getter, including the empty-list one below, is
-                    // swallowed, so callers always get an object back. When no entry matches, it
-                    // carries the last entry's values, not blanks.
+                    // Any exception in this getter, including the empty-list one below, reaches
+                    // the caller. When no entry matches, the object comes back blank.
                     sqlcnlist = System.Configuration.ConfigurationManager.ConnectionStrings;
                     if (sqlcnlist.Count > 0)
                     {
                         foreach (ConnectionStringSettings item in sqlcnlist)
                         {
-                            // Fields are overwritten on every pass, so after the loop they hold
-                            // the last entry read.
+                            // Fields are overwritten on every pass and cleared after the loop.
                             returnvalue.Name = item.Name;
                             returnvalue.Provider = item.ProviderName;
                             returnvalue.OrginalConnectionString = item.ConnectionString;
@@ -34,6 +32,7 @@ namespace VALBEZA.Data.Common
                                 return returnvalue;
                             }
                         }
+                        returnvalue = new DataBaseConnection();
                     }
                     else
                     {
@@ -42,6 +41,7 @@ namespace VALBEZA.Data.Common
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
                 return returnvalue;
             }

@@ -89,6 +89,7 @@ namespace VALBEZA.Data.Common
                         connKey = connsubstritem;
                         newconnstr.Append(connKey);
                         newconnstr.Append(";");
+                        connsubstritem = "";
                     }
                     if (connsubstritem.StartsWith("Initial Catalog"))
                     {
@@ -99,6 +100,7 @@ namespace VALBEZA.Data.Common
                         connKey = connsubstritem;
                         newconnstr.Append(connKey);
                         newconnstr.Append(";");
+                        connsubstritem = "";
                     }
 
                     if (connsubstritem.StartsWith("Persist Security Info"))
@@ -107,8 +109,8 @@ namespace VALBEZA.Data.Common
                         connsubstritem = connsubstritem.Replace("Persist Security Info", "");
                         connsubstritem = connsubstritem.Trim();
                         temp += connsubstritem;
-                        // Cleared so that none of the later prefix checks can match the remaining
-                        // text.
+                        // Cleared, as in the other branches, so that none of the later prefix
+                        // checks can match the remaining text.
                         connsubstritem = "";
                         newconnstr.Append(temp);
                         newconnstr.Append(";");
@@ -125,6 +127,7 @@ namespace VALBEZA.Data.Common
                         connKey = DecryptDB(connsubstritem);
                         newconnstr.Append(connKey);
                         newconnstr.Append(";");
+                        connsubstritem = "";
                     }
                     if (connsubstritem.StartsWith("Password"))
                     {
@@ -204,8 +207,8 @@ namespace VALBEZA.Data.Common
         }
         /// <summary>
         /// The command must be of the provider's concrete type or the cast throws. Returns true
-        /// only when at least one row was affected. If execution throws, the connection is left
-        /// open.
+        /// only when at least one row was affected. If execution throws, the connection is still
+        /// closed.
         /// </summary>
         public bool RunCommandNonQuery(DbCommand DBcmd)
         {
@@ -224,7 +227,10 @@ namespace VALBEZA.Data.Common
                 {
                     throw ex;
                 }
-                SqlCmd.Connection.Close();
+                finally
+                {
+                    SqlCmd.Connection.Close();
+                }
                 if (rowaffected != 0)
                     return true;
 
@@ -237,8 +243,14 @@ namespace VALBEZA.Data.Common
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
                 int rowaffected = 0;
-                rowaffected = oledbcmd.ExecuteNonQuery();
-                oledbcmd.Connection.Close();
+                try
+                {
+                    rowaffected = oledbcmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    oledbcmd.Connection.Close();
+                }
                 if (rowaffected != 0)
                     return true;
 
@@ -273,7 +285,10 @@ namespace VALBEZA.Data.Common
                 {
                     throw ex;
                 }
-                SqlCmd.Connection.Close();
+                finally
+                {
+                    SqlCmd.Connection.Close();
+                }
                 return retScalar.ToString();
             }
             else if (Type == ConnectionType.OLE)
@@ -283,8 +298,14 @@ namespace VALBEZA.Data.Common
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
                 int rowaffected = 0;
-                rowaffected = System.Convert.ToInt32(oledbcmd.ExecuteScalar());
-                oledbcmd.Connection.Close();
+                try
+                {
+                    rowaffected = System.Convert.ToInt32(oledbcmd.ExecuteScalar());
+                }
+                finally
+                {
+                    oledbcmd.Connection.Close();
+                }
 
                 return rowaffected.ToString();
             }
@@ -364,7 +385,10 @@ namespace VALBEZA.Data.Common
                 {
                     throw ex;
                 }
-                SqlCmd.Connection.Close();
+                finally
+                {
+                    SqlCmd.Connection.Close();
+                }
 
                 return retValue;
             }
@@ -375,8 +399,14 @@ namespace VALBEZA.Data.Common
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
                 Object retValue = new Object();
-                retValue = oledbcmd.ExecuteScalar();
-                oledbcmd.Connection.Close();
+                try
+                {
+                    retValue = oledbcmd.ExecuteScalar();
+                }
+                finally
+                {
+                    oledbcmd.Connection.Close();
+                }
 
                 return retValue;
             }

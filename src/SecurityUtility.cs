@@ -68,9 +68,12 @@ namespace VALBEZA.Data.Common
             // The buffer is at least as long as the ciphertext, which is never shorter than the
             // padded-off plaintext.
             plainTextBytes = new byte[cipherTextBytes.Length + 1];
-            // Only one Read is made; the byte count it returns limits how many bytes are turned
-            // back into text below.
-            decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+            // Read until the stream ends, as one Read may return fewer bytes than asked for; the
+            // byte count limits how many bytes are turned back into text below.
+            decryptedByteCount = 0;
+            int read;
+            while ((read = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                decryptedByteCount += read;
             memoryStream.Close();
             cryptoStream.Close();
             plainText = System.Text.Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);

@@ -23,12 +23,12 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void InvalidCipherGivesEmptyStringAndUnknownNameGivesLastEntry()
+    public void InvalidCipherGivesEmptyStringAndUnknownNameGivesNoEntry()
     {
         Assert.Equal("", new DataBaseConnection("Broken").OrginalConnectionString);
         var unknown = new DataBaseConnection("Missing");
-        Assert.Equal("Broken", unknown.Name);
-        Assert.Equal("System.Data.SqlClient", unknown.Provider);
+        Assert.Null(unknown.Name);
+        Assert.Null(unknown.Provider);
     }
 
     [Fact]

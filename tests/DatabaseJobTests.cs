@@ -49,6 +49,17 @@ public class DatabaseJobTests
     }
 
     [Fact]
+    public void FailedCommandsCloseTheirConnection()
+    {
+        foreach (var run in new Action<DbCommand>[] { c => connection.RunCommandNonQuery(c), c => connection.RunExecuteScalar(c), c => connection.RunCommandScaler(c) })
+        {
+            var command = Command("SELECT name FROM Missing");
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => run(command));
+            Assert.Equal(ConnectionState.Closed, command.Connection.State);
+        }
+    }
+
+    [Fact]
     public void TablesAndDataSetsAreReadByName()
     {
         CreateItems("Tables");
