@@ -23,16 +23,15 @@ namespace VALBEZA.Data.Common
                     {
                         foreach (ConnectionStringSettings item in sqlcnlist)
                         {
-                            // Fields are overwritten on every pass and cleared after the loop.
-                            returnvalue.Name = item.Name;
-                            returnvalue.Provider = item.ProviderName;
-                            returnvalue.OrginalConnectionString = item.ConnectionString;
-                            if (returnvalue.Name == ConnectionName)
+                            // Fields are filled only from the matching entry.
+                            if (item.Name == ConnectionName)
                             {
+                                returnvalue.Name = item.Name;
+                                returnvalue.Provider = item.ProviderName;
+                                returnvalue.OrginalConnectionString = item.ConnectionString;
                                 return returnvalue;
                             }
                         }
-                        returnvalue = new DataBaseConnection();
                     }
                     else
                     {
