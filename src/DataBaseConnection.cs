@@ -179,26 +179,26 @@ namespace VALBEZA.Data.Common
             {
                 if (Type == ConnectionType.OLE)
                 {
-                    System.Data.OleDb.OleDbConnection oledbcn = new System.Data.OleDb.OleDbConnection(ConnctionString);
+                    System.Data.OleDb.OleDbConnection oledbcn = new System.Data.OleDb.OleDbConnection(ConnectionString);
                     return oledbcn;
                 }
                 return null;
             }
         }
-        internal SqlConnection SqlServerConnetion
+        internal SqlConnection SqlServerConnection
         {
             get
             {
                 if (Type == ConnectionType.MSSql)
                 {
-                    System.Data.SqlClient.SqlConnection SqlConnection = new System.Data.SqlClient.SqlConnection(ConnctionString);
+                    System.Data.SqlClient.SqlConnection SqlConnection = new System.Data.SqlClient.SqlConnection(ConnectionString);
                     return SqlConnection;
                 }
                 return null;
             }
 
         }
-        internal string ConnctionString
+        internal string ConnectionString
         {
             get
             {
@@ -216,7 +216,7 @@ namespace VALBEZA.Data.Common
             {
                 SqlCommand SqlCmd = new SqlCommand();
                 SqlCmd = (SqlCommand)DBcmd;
-                SqlCmd.Connection = SqlServerConnetion;
+                SqlCmd.Connection = SqlServerConnection;
                 SqlCmd.Connection.Open();
                 int rowaffected = 0;
                 try
@@ -273,7 +273,7 @@ namespace VALBEZA.Data.Common
             {
                 SqlCommand SqlCmd = new SqlCommand();
                 SqlCmd = (SqlCommand)DBcmd;
-                SqlCmd.Connection = SqlServerConnetion;
+                SqlCmd.Connection = SqlServerConnection;
                 int retScalar = 0;
                 try
                 {
@@ -297,17 +297,17 @@ namespace VALBEZA.Data.Common
                 oledbcmd = (OleDbCommand)DBcmd;
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
-                int rowaffected = 0;
+                int retScalar = 0;
                 try
                 {
-                    rowaffected = System.Convert.ToInt32(oledbcmd.ExecuteScalar());
+                    retScalar = System.Convert.ToInt32(oledbcmd.ExecuteScalar());
                 }
                 finally
                 {
                     oledbcmd.Connection.Close();
                 }
 
-                return rowaffected.ToString();
+                return retScalar.ToString();
             }
             // Reached only if the type matches neither branch; the caller gets the text "False".
             return false.ToString();
@@ -323,16 +323,16 @@ namespace VALBEZA.Data.Common
             if (Type == ConnectionType.MSSql)
             {
                 System.Data.SqlClient.SqlDataAdapter sqlDataAdapter = new System.Data.SqlClient.SqlDataAdapter();
-                SelectTablecmd.Connection = this.SqlServerConnetion;
+                SelectTablecmd.Connection = this.SqlServerConnection;
                 sqlDataAdapter.SelectCommand = (SqlCommand)SelectTablecmd;
                 sqlDataAdapter.Fill(table);
             }
             if (Type == ConnectionType.OLE)
             {
-                System.Data.OleDb.OleDbDataAdapter sqlDataAdapter = new System.Data.OleDb.OleDbDataAdapter();
+                System.Data.OleDb.OleDbDataAdapter oleDbDataAdapter = new System.Data.OleDb.OleDbDataAdapter();
                 SelectTablecmd.Connection = this.OleDbConnection;
-                sqlDataAdapter.SelectCommand = (OleDbCommand)SelectTablecmd;
-                sqlDataAdapter.Fill(table);
+                oleDbDataAdapter.SelectCommand = (OleDbCommand)SelectTablecmd;
+                oleDbDataAdapter.Fill(table);
             }
             return table;
         }
@@ -356,7 +356,7 @@ namespace VALBEZA.Data.Common
             get
             {
                 if (Type == ConnectionType.MSSql)
-                    return SqlServerConnetion;
+                    return SqlServerConnection;
                 if (Type == ConnectionType.OLE)
                     return OleDbConnection;
                 return null;
@@ -371,7 +371,7 @@ namespace VALBEZA.Data.Common
             {
                 SqlCommand SqlCmd = new SqlCommand();
                 SqlCmd = (SqlCommand)DBcmd;
-                SqlCmd.Connection = SqlServerConnetion;
+                SqlCmd.Connection = SqlServerConnection;
 
                 SqlCmd.Connection.Open();
 
@@ -426,7 +426,7 @@ namespace VALBEZA.Data.Common
             {
                 // The connection must be held in a local, because each read of the property builds
                 // a new connection.
-                SqlConnection SqlTransConnection = SqlServerConnetion;
+                SqlConnection SqlTransConnection = SqlServerConnection;
                 SqlTransConnection.Open();
                 SqlTransaction SqlTrans = SqlTransConnection.BeginTransaction();
                 try
@@ -461,7 +461,7 @@ namespace VALBEZA.Data.Common
             {
                 OleDbConnection OleTransConnection = OleDbConnection;
                 OleTransConnection.Open();
-                OleDbTransaction SqlTrans = OleTransConnection.BeginTransaction();
+                OleDbTransaction OleTrans = OleTransConnection.BeginTransaction();
                 try
                 {
                     foreach (DbCommand itemcmd in dbcmds)
@@ -469,11 +469,11 @@ namespace VALBEZA.Data.Common
                         OleDbCommand oledbcmd = new OleDbCommand();
                         oledbcmd = (OleDbCommand)itemcmd;
                         oledbcmd.Connection = OleTransConnection;
-                        oledbcmd.Transaction = SqlTrans;
+                        oledbcmd.Transaction = OleTrans;
                         oledbcmd.ExecuteNonQuery();
 
                     }
-                    SqlTrans.Commit();
+                    OleTrans.Commit();
                     return true;
 
                 }
