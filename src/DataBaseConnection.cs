@@ -214,8 +214,7 @@ namespace VALBEZA.Data.Common
         {
             if (Type == ConnectionType.MSSql)
             {
-                SqlCommand SqlCmd = new SqlCommand();
-                SqlCmd = (SqlCommand)DBcmd;
+                SqlCommand SqlCmd = (SqlCommand)DBcmd;
                 SqlCmd.Connection = SqlServerConnection;
                 SqlCmd.Connection.Open();
                 int rowaffected = 0;
@@ -238,8 +237,7 @@ namespace VALBEZA.Data.Common
             }
             else if (Type == ConnectionType.OLE)
             {
-                System.Data.OleDb.OleDbCommand oledbcmd = new OleDbCommand();
-                oledbcmd = (OleDbCommand)DBcmd;
+                System.Data.OleDb.OleDbCommand oledbcmd = (OleDbCommand)DBcmd;
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
                 int rowaffected = 0;
@@ -271,8 +269,7 @@ namespace VALBEZA.Data.Common
         {
             if (Type == ConnectionType.MSSql)
             {
-                SqlCommand SqlCmd = new SqlCommand();
-                SqlCmd = (SqlCommand)DBcmd;
+                SqlCommand SqlCmd = (SqlCommand)DBcmd;
                 SqlCmd.Connection = SqlServerConnection;
                 int retScalar = 0;
                 try
@@ -293,8 +290,7 @@ namespace VALBEZA.Data.Common
             }
             else if (Type == ConnectionType.OLE)
             {
-                System.Data.OleDb.OleDbCommand oledbcmd = new OleDbCommand();
-                oledbcmd = (OleDbCommand)DBcmd;
+                System.Data.OleDb.OleDbCommand oledbcmd = (OleDbCommand)DBcmd;
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
                 int retScalar = 0;
@@ -369,13 +365,12 @@ namespace VALBEZA.Data.Common
         {
             if (Type == ConnectionType.MSSql)
             {
-                SqlCommand SqlCmd = new SqlCommand();
-                SqlCmd = (SqlCommand)DBcmd;
+                SqlCommand SqlCmd = (SqlCommand)DBcmd;
                 SqlCmd.Connection = SqlServerConnection;
 
                 SqlCmd.Connection.Open();
 
-                Object retValue = new Object();
+                Object retValue;
                 try
                 {
                     retValue = SqlCmd.ExecuteScalar();
@@ -394,11 +389,10 @@ namespace VALBEZA.Data.Common
             }
             else if (Type == ConnectionType.OLE)
             {
-                System.Data.OleDb.OleDbCommand oledbcmd = new OleDbCommand();
-                oledbcmd = (OleDbCommand)DBcmd;
+                System.Data.OleDb.OleDbCommand oledbcmd = (OleDbCommand)DBcmd;
                 oledbcmd.Connection = OleDbConnection;
                 oledbcmd.Connection.Open();
-                Object retValue = new Object();
+                Object retValue;
                 try
                 {
                     retValue = oledbcmd.ExecuteScalar();
@@ -433,8 +427,7 @@ namespace VALBEZA.Data.Common
                 {
                     foreach (DbCommand itemcmd in dbcmds)
                     {
-                        SqlCommand SqlCmd = new SqlCommand();
-                        SqlCmd = (SqlCommand)itemcmd;
+                        SqlCommand SqlCmd = (SqlCommand)itemcmd;
                         SqlCmd.Connection = SqlTransConnection;
                         SqlCmd.Transaction = SqlTrans;
                         SqlCmd.ExecuteNonQuery();
@@ -466,8 +459,7 @@ namespace VALBEZA.Data.Common
                 {
                     foreach (DbCommand itemcmd in dbcmds)
                     {
-                        OleDbCommand oledbcmd = new OleDbCommand();
-                        oledbcmd = (OleDbCommand)itemcmd;
+                        OleDbCommand oledbcmd = (OleDbCommand)itemcmd;
                         oledbcmd.Connection = OleTransConnection;
                         oledbcmd.Transaction = OleTrans;
                         oledbcmd.ExecuteNonQuery();

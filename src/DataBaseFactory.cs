@@ -17,11 +17,7 @@ namespace VALBEZA.Data.Common
         {
             get
             {
-                NameValueCollection config = ConfigurationManager.AppSettings;
-                string[] required = config.AllKeys;
-                string connString = "";
-                connString = config["SelectedConnection"];
-                return connString;
+                return ConfigurationManager.AppSettings["SelectedConnection"];
             }
         }
 

@@ -28,7 +28,7 @@ namespace VALBEZA.Data.Common
             plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
             password = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
             // The key length is in bytes, e.g. a keySize of 256 gives 32 bytes.
-            keyBytes = password.GetBytes((int)Math.Round((double)(keySize / 8)));
+            keyBytes = password.GetBytes(keySize / 8);
             RijndaelManaged symmetricKey = new RijndaelManaged();
             symmetricKey.Mode = System.Security.Cryptography.CipherMode.CBC;
             encryptor = symmetricKey.CreateEncryptor(keyBytes, initVectorBytes);
@@ -59,7 +59,7 @@ namespace VALBEZA.Data.Common
             byte[] saltValueBytes = System.Text.Encoding.ASCII.GetBytes(saltValue);
             cipherTextBytes = Convert.FromBase64String(cipherText);
             password = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
-            keyBytes = password.GetBytes((int)Math.Round((double)keySize / 8));
+            keyBytes = password.GetBytes(keySize / 8);
             RijndaelManaged symmetricKey = new RijndaelManaged();
             symmetricKey.Mode = System.Security.Cryptography.CipherMode.CBC;
             decryptor = symmetricKey.CreateDecryptor(keyBytes, initVectorBytes);
