@@ -24,16 +24,16 @@ namespace VALBEZA.Data.Common
         /// These values must match the ones used to encrypt the stored user name and password, or
         /// decryption fails.
         /// </summary>
+        // can be any string
         private const string passPhrase = "PASSPHRASE_PLACEHOLDER";
         // can be any string
         private const string saltValue = "SALT_PLACEHOLDER";
-        // can be any string
-        private const string hashAlgorithm = "SHA1";
         // can be "MD5"
-        private const int passwordIterations = 5;
+        private const string hashAlgorithm = "SHA1";
         // can be any number
-        private const string initVector = "IV_PLACEHOLDER16";
+        private const int passwordIterations = 5;
         // must be 16 bytes
+        private const string initVector = "IV_PLACEHOLDER16";
         private const int keySize = 256;
         public string Name;
         string UserName;
