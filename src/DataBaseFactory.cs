@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Configuration;
-using System.Collections.Specialized;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
